@@ -1,0 +1,141 @@
+namespace WindowUtil
+{
+    using System;
+    using System.Text;
+    using System.Diagnostics;
+    using System.Runtime.InteropServices;
+    using System.Security.Principal;
+    using System.Security.AccessControl;
+    using Microsoft.Win32;
+    using System.Linq;
+
+    /// <summary>
+    /// Resolves display names of packaged apps, either from a running process's image path or from
+    /// the package repository keys in the registry.
+    /// </summary>
+    internal class UWPLocalizedName
+    {
+        [DllImport("shlwapi.dll", BestFitMapping = false, CharSet = CharSet.Unicode, ExactSpelling = true,
+            ThrowOnUnmappableChar = true)]
+        public static extern int SHLoadIndirectString(string pszSource, StringBuilder pszOutBuf, int cchOutBuf,
+            IntPtr ppvReserved);
+        public static string GetLocalizedUWPName(Process p)
+        {
+            var processPath = p.MainModule.FileName;
+            var arrayPath = processPath.Split('\\');
+
+            // Assumes the image sits four levels deep, so the fourth path segment is the package
+            // full name; its text before the first underscore is used as the package name.
+            var packageID = arrayPath[3].Split('_').First();
+            var indString = "@{" + arrayPath[3] + "?ms-resource://" + packageID + "/Resources/AppName}";
+            var outString = new StringBuilder(1024);
+            var ok = SHLoadIndirectString(indString, outString, outString.Capacity, IntPtr.Zero);
+            // A nonzero HRESULT means the AppName resource did not resolve, so the AppName/Text
+            // resource path is tried next.
+            if (ok != 0)
+            {
+                SHLoadIndirectString(indString.Replace("AppName}", "AppName/Text}"), outString, outString.Capacity,
+                    IntPtr.Zero);
+            }
+
+            return outString.ToString();
+        }
+
+        internal static string GetAppLocalizedNameFromReg(string packageID)
+        {
+            var isSystem = WindowsIdentity.GetCurrent().IsSystem;
+            var res = new RunningAsSystem();
+
+            // Under the system account the current user's hives are not the console user's, so the
+            // thread impersonates through the console session's explorer process before reading.
+            if (isSystem)
+            {
+                var sessionIP = RunningAsSystem.WTSGetActiveConsoleSessionId();
+                var ConsoleUser = RunningAsSystem.GetUsername((int)sessionIP, true);
+                Console.WriteLine("ConsoleUser: " + ConsoleUser);
+                var explorer_pid = RunningAsSystem.GetExplorer((int)sessionIP);
+                res = new RunningAsSystem();
+                res.ImpersonateUser(explorer_pid);
+                Console.WriteLine("impersonation: " + WindowsIdentity.GetCurrent().Name);
+            }
+
+            var x64View = RegistryView.Default;
+            var baseKey = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, x64View);
+            // Checked first under HKCR, where the value name is ApplicationName; the HKCU fallback
+            // reads DisplayName from the package key itself instead.
+            var subKey = "Local Settings\\Software\\Microsoft\\Windows\\CurrentVersion\\AppModel\\Repository\\Packages\\" + packageID + "\\App\\Capabilities";
+            var exists = KeyExists(baseKey, subKey);
+            var regValue = "ApplicationName";
+            if (exists)
+            {
+                Program.DebugLog("Class root Regkey found");
+            }
+            else
+            {
+                baseKey.Close();
+                Program.DebugLog("Class root Regkey not found, will check HKCU");
+                x64View = RegistryView.Default;
+                baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, x64View);
+                subKey = "Software\\Classes\\Local Settings\\Software\\Microsoft\\Windows\\CurrentVersion\\AppModel\\Repository\\Packages\\" + packageID;
+                if ( KeyExists(baseKey, subKey) )
+                {
+                    Program.DebugLog("Package found under HKCU");
+                    regValue = "DisplayName";
+                }
+                else
+                {
+                    Program.DebugLog("Package not found under HKCU");
+                    // Returning here skips the impersonation revert further down.
+                    return "";
+                }
+            }
+            var winkey = baseKey.OpenSubKey(subKey, false);
+            if (winkey.GetValueNames().Contains(regValue))
+            {
+                // The stored value is an indirect string that SHLoadIndirectString resolves into
+                // the localized text.
+                var regDisplayname = winkey.GetValue(regValue).ToString().ToLower();
+                Program.DebugLog("DisplayName in reg: " + regDisplayname);
+                var x2 = new StringBuilder(1024);
+
+                SHLoadIndirectString(regDisplayname, x2, x2.Capacity, IntPtr.Zero);
+                var localizedName = x2.ToString();
+                // Impersonation is reverted only on this path; the return below skips it.
+                if (isSystem)
+                {
+                    var ok = res.RevertImpersonation();
+                    Console.WriteLine("Impersonating= " + (!ok).ToString());
+                    Console.WriteLine("After impersonation: " + WindowsIdentity.GetCurrent().Name);
+                }
+
+                return localizedName;
+            }
+            return "";
+        }
+
+        /// <summary>
+        /// A null from OpenSubKey means the key is absent or cannot be opened.
+        /// </summary>
+        private static bool KeyExists(RegistryKey baseKey, string subKeyName)
+        {
+            using (var regKey = baseKey.OpenSubKey(subKeyName))
+            {
+                return regKey != null;
+            }
+        }
+
+        /// <summary>
+        /// Always returns an empty string; the resolved name is only written to the console.
+        /// </summary>
+        public static string GetDisplayNameAsSystem()
+        {
+            var regDisplayname = "@{microsoft.windowscalculator_10.1804.11545.0_x64__8wekyb3d8bbwe? ms-resource://microsoft.windowscalculator/resources/appname}";
+            var x2 = new StringBuilder(1024);
+
+            SHLoadIndirectString(regDisplayname, x2, x2.Capacity, IntPtr.Zero);
+            var localizedName = x2.ToString();
+            Console.WriteLine("Testing calc: " + localizedName);
+            return "";
+        }
+    }
+}
