@@ -67,8 +67,7 @@ namespace WindowUtil
 
         public void ImpersonateUser(int pid)
         {
-            // Not Process.Handle, which means nothing outside the runtime. Access: PROCESS_QUERY_INFORMATION,
-            // then TOKEN_QUERY | TOKEN_DUPLICATE | TOKEN_IMPERSONATE.
+            // Access: PROCESS_QUERY_INFORMATION, then TOKEN_QUERY | TOKEN_DUPLICATE | TOKEN_IMPERSONATE.
             IntPtr token;
             var process = OpenProcess(0x0400, false, pid);
             var impersonated = OpenProcessToken(process, 0x000E, out token) && ImpersonateLoggedOnUser(token);

@@ -85,22 +85,27 @@ namespace WindowUtil
                 else
                 {
                     Program.DebugLog("Package not found under HKCU");
-                    // Returning here skips the impersonation revert further down.
+                    if (isSystem)
+                    {
+                        res.RevertImpersonation();
+                    }
+
                     return "";
                 }
             }
             var winkey = baseKey.OpenSubKey(subKey, false);
+            baseKey.Close();
             if (winkey.GetValueNames().Contains(regValue))
             {
                 // The stored value is an indirect string that SHLoadIndirectString resolves into
                 // the localized text.
                 var regDisplayname = winkey.GetValue(regValue).ToString().ToLower();
+                winkey.Close();
                 Program.DebugLog("DisplayName in reg: " + regDisplayname);
                 var x2 = new StringBuilder(1024);
 
                 SHLoadIndirectString(regDisplayname, x2, x2.Capacity, IntPtr.Zero);
                 var localizedName = x2.ToString();
-                // Impersonation is reverted only on this path; the return below skips it.
                 if (isSystem)
                 {
                     var ok = res.RevertImpersonation();
@@ -110,6 +115,13 @@ namespace WindowUtil
 
                 return localizedName;
             }
+
+            winkey.Close();
+            if (isSystem)
+            {
+                res.RevertImpersonation();
+            }
+
             return "";
         }
 
