@@ -5,7 +5,6 @@ namespace WindowUtil
     using System.Diagnostics;
     using System.Runtime.InteropServices;
     using System.Security.Principal;
-    using System.Security.AccessControl;
     using Microsoft.Win32;
     using System.Linq;
 
@@ -54,13 +53,11 @@ namespace WindowUtil
                 var ConsoleUser = RunningAsSystem.GetUsername((int)sessionIP, true);
                 Console.WriteLine("ConsoleUser: " + ConsoleUser);
                 var explorer_pid = RunningAsSystem.GetExplorer((int)sessionIP);
-                res = new RunningAsSystem();
                 res.ImpersonateUser(explorer_pid);
                 Console.WriteLine("impersonation: " + WindowsIdentity.GetCurrent().Name);
             }
 
-            var x64View = RegistryView.Default;
-            var baseKey = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, x64View);
+            var baseKey = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Default);
             // Checked first under HKCR, where the value name is ApplicationName; the HKCU fallback
             // reads DisplayName from the package key itself instead.
             var subKey = "Local Settings\\Software\\Microsoft\\Windows\\CurrentVersion\\AppModel\\Repository\\Packages\\" + packageID + "\\App\\Capabilities";
@@ -74,8 +71,7 @@ namespace WindowUtil
             {
                 baseKey.Close();
                 Program.DebugLog("Class root Regkey not found, will check HKCU");
-                x64View = RegistryView.Default;
-                baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, x64View);
+                baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default);
                 subKey = "Software\\Classes\\Local Settings\\Software\\Microsoft\\Windows\\CurrentVersion\\AppModel\\Repository\\Packages\\" + packageID;
                 if ( KeyExists(baseKey, subKey) )
                 {
@@ -109,7 +105,7 @@ namespace WindowUtil
                 if (isSystem)
                 {
                     var ok = res.RevertImpersonation();
-                    Console.WriteLine("Impersonating= " + (!ok).ToString());
+                    Console.WriteLine("Impersonating= " + !ok);
                     Console.WriteLine("After impersonation: " + WindowsIdentity.GetCurrent().Name);
                 }
 
