@@ -25,13 +25,13 @@ namespace WindowUtil
 
             // Assumes the image sits four levels deep, so the fourth path segment is the package
             // full name; its text before the first underscore is used as the package name.
-            var packageID = arrayPath[3].Split('_').First();
-            var indString = "@{" + arrayPath[3] + "?ms-resource://" + packageID + "/Resources/AppName}";
+            var packageName = arrayPath[3].Split('_').First();
+            var indString = "@{" + arrayPath[3] + "?ms-resource://" + packageName + "/Resources/AppName}";
             var outString = new StringBuilder(1024);
-            var ok = SHLoadIndirectString(indString, outString, outString.Capacity, IntPtr.Zero);
+            var hresult = SHLoadIndirectString(indString, outString, outString.Capacity, IntPtr.Zero);
             // A nonzero HRESULT means the AppName resource did not resolve, so the AppName/Text
             // resource path is tried next.
-            if (ok != 0)
+            if (hresult != 0)
             {
                 SHLoadIndirectString(indString.Replace("AppName}", "AppName/Text}"), outString, outString.Capacity,
                     IntPtr.Zero);
