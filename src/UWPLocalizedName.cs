@@ -43,17 +43,17 @@ namespace WindowUtil
         internal static string GetAppLocalizedNameFromReg(string packageID)
         {
             var isSystem = WindowsIdentity.GetCurrent().IsSystem;
-            var res = new RunningAsSystem();
+            var runningAsSystem = new RunningAsSystem();
 
             // Under the system account the current user's hives are not the console user's, so the
             // thread impersonates through the console session's explorer process before reading.
             if (isSystem)
             {
-                var sessionIP = RunningAsSystem.WTSGetActiveConsoleSessionId();
-                var ConsoleUser = RunningAsSystem.GetUsername((int)sessionIP, true);
-                Console.WriteLine("ConsoleUser: " + ConsoleUser);
-                var explorer_pid = RunningAsSystem.GetExplorer((int)sessionIP);
-                res.ImpersonateUser(explorer_pid);
+                var sessionId = RunningAsSystem.WTSGetActiveConsoleSessionId();
+                var consoleUser = RunningAsSystem.GetUsername((int)sessionId, true);
+                Console.WriteLine("ConsoleUser: " + consoleUser);
+                var explorerPid = RunningAsSystem.GetExplorer((int)sessionId);
+                runningAsSystem.ImpersonateUser(explorerPid);
                 Console.WriteLine("impersonation: " + WindowsIdentity.GetCurrent().Name);
             }
 
@@ -62,7 +62,7 @@ namespace WindowUtil
             // reads DisplayName from the package key itself instead.
             var subKey = "Local Settings\\Software\\Microsoft\\Windows\\CurrentVersion\\AppModel\\Repository\\Packages\\" + packageID + "\\App\\Capabilities";
             var exists = KeyExists(baseKey, subKey);
-            var regValue = "ApplicationName";
+            var valueName = "ApplicationName";
             if (exists)
             {
                 Program.DebugLog("Class root Regkey found");
@@ -76,46 +76,46 @@ namespace WindowUtil
                 if ( KeyExists(baseKey, subKey) )
                 {
                     Program.DebugLog("Package found under HKCU");
-                    regValue = "DisplayName";
+                    valueName = "DisplayName";
                 }
                 else
                 {
                     Program.DebugLog("Package not found under HKCU");
                     if (isSystem)
                     {
-                        res.RevertImpersonation();
+                        runningAsSystem.RevertImpersonation();
                     }
 
                     return "";
                 }
             }
-            var winkey = baseKey.OpenSubKey(subKey, false);
+            var packageKey = baseKey.OpenSubKey(subKey, false);
             baseKey.Close();
-            if (winkey.GetValueNames().Contains(regValue))
+            if (packageKey.GetValueNames().Contains(valueName))
             {
                 // The stored value is an indirect string that SHLoadIndirectString resolves into
                 // the localized text.
-                var regDisplayname = winkey.GetValue(regValue).ToString().ToLower();
-                winkey.Close();
+                var regDisplayname = packageKey.GetValue(valueName).ToString().ToLower();
+                packageKey.Close();
                 Program.DebugLog("DisplayName in reg: " + regDisplayname);
-                var x2 = new StringBuilder(1024);
+                var outString = new StringBuilder(1024);
 
-                SHLoadIndirectString(regDisplayname, x2, x2.Capacity, IntPtr.Zero);
-                var localizedName = x2.ToString();
+                SHLoadIndirectString(regDisplayname, outString, outString.Capacity, IntPtr.Zero);
+                var localizedName = outString.ToString();
                 if (isSystem)
                 {
-                    var ok = res.RevertImpersonation();
-                    Console.WriteLine("Impersonating= " + !ok);
+                    var reverted = runningAsSystem.RevertImpersonation();
+                    Console.WriteLine("Impersonating= " + !reverted);
                     Console.WriteLine("After impersonation: " + WindowsIdentity.GetCurrent().Name);
                 }
 
                 return localizedName;
             }
 
-            winkey.Close();
+            packageKey.Close();
             if (isSystem)
             {
-                res.RevertImpersonation();
+                runningAsSystem.RevertImpersonation();
             }
 
             return "";
@@ -138,10 +138,10 @@ namespace WindowUtil
         public static string GetDisplayNameAsSystem()
         {
             var regDisplayname = "@{microsoft.windowscalculator_10.1804.11545.0_x64__8wekyb3d8bbwe? ms-resource://microsoft.windowscalculator/resources/appname}";
-            var x2 = new StringBuilder(1024);
+            var outString = new StringBuilder(1024);
 
-            SHLoadIndirectString(regDisplayname, x2, x2.Capacity, IntPtr.Zero);
-            var localizedName = x2.ToString();
+            SHLoadIndirectString(regDisplayname, outString, outString.Capacity, IntPtr.Zero);
+            var localizedName = outString.ToString();
             Console.WriteLine("Testing calc: " + localizedName);
             return "";
         }
