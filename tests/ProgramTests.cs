@@ -8,7 +8,7 @@ namespace WindowUtil.Tests
     using Xunit;
 
     /// <summary>
-    /// The jobs through Program.Main on stubs/; as root, SYSTEM to Mono, with stubs/explorer running.
+    /// Runs Program.Main on stubs/; as root, SYSTEM to Mono, with stubs/explorer running.
     /// </summary>
     public class ProgramTests : IDisposable
     {
